@@ -29,7 +29,7 @@ namespace AlriFen;
 static class Attacks {
 
     static Transform prefabHolder;
-    static readonly Dictionary<GameObject, GameObject> scaledBeams = [];
+    static readonly Dictionary<(GameObject, float), GameObject> scaledBeams = [];
     static readonly Dictionary<(GameObject, Color), GameObject> tintedGhosts = [];
 
     /// <summary>
@@ -412,13 +412,11 @@ static class Attacks {
 
     static GameObject ScaledBeam(GameObject source, float scale)
     {
-        // The cache is keyed by source alone, so every later scale for the same laser reuses the
-        // first copy.
-        if (scaledBeams.TryGetValue(source, out GameObject instance)) return instance;
+        if (scaledBeams.TryGetValue((source, scale), out GameObject instance)) return instance;
         instance = Object.Instantiate(source, PrefabHolder());
         instance.transform.localScale *= scale;
         foreach (var beam in instance.GetComponentsInChildren<LineRenderer>(true)) beam.widthMultiplier *= scale;
-        return scaledBeams[source] = instance;
+        return scaledBeams[(source, scale)] = instance;
     }
 
     static GameObject TintedGhost(GameObject source, Color tint)

@@ -9,6 +9,8 @@ using VAPI;
 
 namespace AlriFen;
 
+[Flags]
+enum Band { Kjaro = 1, Runald = 2, Singularity = 4 }
 readonly struct Dot(DotController.DotIndex index, float duration, uint? maxStacks = null)
 {
     internal readonly DotController.DotIndex index = index;
@@ -52,10 +54,9 @@ sealed class Attack
     internal int guards;
 
     /// <summary>
-    /// Numbers take the larger value, flags are OR-ed, lists are unioned and strings keep the first
-    /// non-null. Dots are concatenated, so a dot listed by both sides appears twice. Merge returns
-    /// a new Attack and leaves both inputs untouched, which matters because clones share one
-    /// instance.
+    /// Numbers take the larger value, flags are OR-ed, lists (dots too) are unioned and strings keep
+    /// the first non-null. Merge returns a new Attack and leaves both inputs untouched, which
+    /// matters because clones share one instance.
     /// </summary>
     internal Attack Merge(Attack other) => new()
     {
@@ -65,7 +66,7 @@ sealed class Attack
         projectileLift = Mathf.Max(projectileLift, other.projectileLift),
         beamScale = Mathf.Max(beamScale, other.beamScale),
         range = Mathf.Max(range, other.range),
-        dots = dots.Concat(other.dots).ToArray(),
+        dots = dots.Union(other.dots).ToArray(),
         dotWhileAttached = dotWhileAttached || other.dotWhileAttached,
         attackWhileCloaked = attackWhileCloaked || other.attackWhileCloaked,
         tarOnHit = tarOnHit || other.tarOnHit,

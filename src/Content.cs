@@ -45,6 +45,15 @@ namespace AlriFen {
     ReadOnlyArray<ContentPackLoadInfo> peers;
     public Content() { }
 
+    /// <summary>
+    /// The body prefab of that name from the peers' content packs, or null when no loaded pack has it.
+    /// </summary>
+    UnityEngine.GameObject FindBody(string name) {
+      foreach (var peer in peers)
+        foreach (var body in peer.contentPack.bodyPrefabs) if (body.name == name) return body;
+      return null;
+    }
+
     public System.Collections.IEnumerator FinalizeAsync(FinalizeAsyncArgs args) {
       List<VAPI.CharacterVariantDef> created = new();
       // When that plugin is loaded, its own TarredGip def is reused so that gup relations naming

@@ -1,10 +1,9 @@
 using EntityStates;
 using MSU;
 using RoR2;
-using RoR2.Audio;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using static RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Drones;
+using static RoR2BepInExPack.GameAssetPathsBetter;
 
 namespace AlriFen;
 

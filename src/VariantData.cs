@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
+using RoR2;
 using UnityEngine;
 using VariantDefs;
 
@@ -15,6 +16,67 @@ namespace AlriFen {
     /// another entry.
     /// </summary>
     internal static readonly Variant[] all;
+
+    static VariantData() {
+      SwiftImpacts = new[] { "EntityStates.Swift.DiveImpact", "ER.States.Swift.DiveImpact" };
+      ColossalStats = new(3, 1.25f, 0.8f, 0.6f, 1, 30);
+      ColossalItems = new(("ArmorPlate", 3), ("Knurl", 2));
+      CorruptedItems = new(("Hoof", 3));
+      CrazedItems = new(("Syringe", 4), ("Hoof", 2));
+      HavocItems = new(("Behemoth", 1));
+      JuggernautItems = new(("ArmorPlate", 5));
+      NeverdieItems = new(("ExtraLife", 1));
+      NocturneItems = new(("Phasing", 1), ("Hoof", 2));
+      PredatoryItems = new(("CritGlasses", 5), ("Seed", 2));
+      PrimalItems = new(("Behemoth", 1), ("Syringe", 2));
+      all = new[] { LaserNode("VoidBarnacleBody"), LaserNode("VoidBarnacleNoCastBody") }
+        .Concat(Swifts("Ixladex_Kjaro", "IXLADEX_VARIANT_KJARO", Band.Kjaro, new Color(0.9f, 0.45f, 0.2f)))
+        .Concat(Swifts("Ixladex_Runald", "IXLADEX_VARIANT_RUNALD", Band.Runald, new Color(0.45f, 0.75f, 0.95f)))
+        .Concat(Swifts("Ixladex_Singularity", "IXLADEX_VARIANT_SINGULARITY", Band.Singularity, new Color(0.45f, 0.3f, 0.8f)))
+        .Concat(HifuSet("Beetle", "BeetleBody"))
+        .Concat(new Variant[] {
+          new("Ixladex_TarredGip", "GipBody", "IXLADEX_VARIANT_TARRED", 4) {
+            ramp = new Color(0.25f, 0.2f, 0.15f), attack = new() { tarOnHit = true }
+          },
+          new("Ixladex_TarredGeep", "GeepBody", "IXLADEX_VARIANT_TARRED", 4) {
+            ramp = new Color(0.25f, 0.2f, 0.15f), attack = new() { tarOnHit = true }, splitsInto = "Ixladex_TarredGip"
+          },
+          new("Ixladex_Scorcher", "VoidBarnacleBody", "IXLADEX_VARIANT_SCORCHER", 3) {
+            ramp = new Color(0.95f, 0.5f, 0.15f),
+            attack = new() {
+              stateSwaps = new[] { ("EntityStates.VoidBarnacle.Weapon.ChargeFire", typeof(Flamethrower)) },
+              childAliases = new[] { ("Mouth", "MuzzleMouth") }
+            }
+          },
+          new("Ixladex_Mortar", "VoidBarnacleBody", "IXLADEX_VARIANT_MORTAR", 3) {
+            attack = new() {
+              projectileSwap = "RoR2/Base/Beetle/BeetleQueenSpit.prefab", projectileLift = 2, lob = true, shots = 3, spread = 5,
+              impactProjectile = "RoR2/Base/Beetle/BeetleQueenAcid.prefab", impactInterval = 1
+            }
+          },
+          new("Ixladex_Gunner", "MinorConstructBody", "IXLADEX_VARIANT_GUNNER", 3) {
+            ramp = new Color(0.3f, 0.9f, 0.5f),
+            attack = new() {
+              extraProjectile = "RoR2/Base/Lemurian/Fireball.prefab", extraShots = 3, extraInterval = 2, extraDamage = 0.5f, extraSpread = 5,
+              extraTint = new Color(0.3f, 0.9f, 0.5f), projectileSpeed = 80,
+              dots = new[] { new Dot(DotController.DotIndex.Burn, 3), new Dot(DotController.DotIndex.Bleed, 3, 1) }
+            }
+          },
+          new("Ixladex_Overseer", "MajorConstructBody", "IXLADEX_VARIANT_OVERSEER", 1) {
+            attack = new() { beamScale = 2, summonVariant = "Ixladex_Gunner", guardMaster = "MinorConstructMaster", guards = 2 }
+          },
+          new("Ixladex_Stalker", "Assassin2Body", "IXLADEX_VARIANT_STALKER", 3) {
+            attack = new() { attackWhileCloaked = true, disabledSlots = new[] { SkillSlot.Secondary }, range = 40 }
+          },
+          new("Ixladex_Leech", "VoidInfestorBody", "IXLADEX_VARIANT_LEECH", 3) {
+            ramp = new Color(0.5f, 0.2f, 0.6f),
+            attack = new() {
+              dotWhileAttached = true, dots = new[] { new Dot(DotController.DotIndex.Blight, 2) }, blindRadius = 15, fogRadius = 15,
+              deathBlastDamage = 2, deathBlastRadius = 10
+            }
+          }
+        }).ToArray();
+    }
 
     /// <summary>
     /// The body is appended to the name, so each body gets its own variant name.
