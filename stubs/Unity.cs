@@ -95,7 +95,7 @@ namespace UnityEngine {
           }
     }
   }
-  public enum PrimitiveType { Sphere, Capsule, Cube }
+  public enum PrimitiveType { Sphere }
 
   public class Component : Object {
     public GameObject gameObject;
