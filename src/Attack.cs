@@ -128,8 +128,8 @@ sealed class AttackTweaks : MonoBehaviour
         // This returns early, so any per-tick logic added later must go above it.
         if (!attack.dotWhileAttached || (attachedDotTimer -= Time.fixedDeltaTime) > 0) return;
         attachedDotTimer = .5f;
-        EntityStateMachine body_state = EntityStateMachine.FindByCustomName(gameObject, "Body");
-        object state = body_state ? body_state.state : null;
+        EntityStateMachine bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+        object state = bodyMachine ? bodyMachine.state : null;
         // This only applies while the current Body state has a riddenBody field holding a live
         // CharacterBody.
         if (state?.GetType().GetField("riddenBody")?.GetValue(state) is CharacterBody host && host)

@@ -82,8 +82,8 @@ static class Attacks {
         On.RoR2.Projectile.ProjectileExplosion.DetonateServer += static (orig, self) => {
             // ImpactProjectile stamps the interval timer, so it must only be called when a
             // projectile will actually be spawned.
-            var pullback = ImpactProjectile(self.projectileController);
-            if (pullback == null) {
+            var impactProjectile = ImpactProjectile(self.projectileController);
+            if (impactProjectile == null) {
                 orig(self);
                 return;
             }
@@ -91,7 +91,7 @@ static class Attacks {
             // thing spawned.
             self.fireChildren = false;
             orig(self);
-            SpawnImpactProjectile(pullback, self.projectileController.owner, self.transform.position, self.projectileDamage);
+            SpawnImpactProjectile(impactProjectile, self.projectileController.owner, self.transform.position, self.projectileDamage);
         };
 
         // Spawn the specified projectile when a single-target projectile hits
@@ -101,9 +101,9 @@ static class Attacks {
             // leaves the interval timer alone.
             bool alive = self.alive;
             orig(self, impactInfo);
-            string pullback = NetworkServer.active && alive && !self.alive
+            string impactProjectile = NetworkServer.active && alive && !self.alive
                 ? ImpactProjectile(self.projectileController) : null;
-            if (pullback != null) SpawnImpactProjectile(pullback, self.projectileController.owner, impactInfo.estimatedPointOfImpact, self.projectileDamage);
+            if (impactProjectile != null) SpawnImpactProjectile(impactProjectile, self.projectileController.owner, impactInfo.estimatedPointOfImpact, self.projectileDamage);
         };
 
         // Projectile-specific appearance
@@ -158,11 +158,11 @@ static class Attacks {
             // This runs after orig so self.alive reflects this hit. A lethal hit applies no dots
             // or tar. Tar lasts 5 seconds from the latest hit.
             orig(self, damageInfo);
-            if (damageInfo.attacker && damageInfo.attacker.TryGetComponent<AttackTweaks>(out var tweaks1)) {
-                if (!tweaks1.attack.dotWhileAttached && self.alive)
-                    foreach (var dot in tweaks1.attack.dots)
+            if (damageInfo.attacker && damageInfo.attacker.TryGetComponent<AttackTweaks>(out var tweaks)) {
+                if (!tweaks.attack.dotWhileAttached && self.alive)
+                    foreach (var dot in tweaks.attack.dots)
                         ApplyDot(self.gameObject, damageInfo.attacker, dot);
-                if (tweaks1.attack.tarOnHit && self.alive && self.body) self.body.AddTimedBuff(RoR2Content.Buffs.ClayGoo, 5);
+                if (tweaks.attack.tarOnHit && self.alive && self.body) self.body.AddTimedBuff(RoR2Content.Buffs.ClayGoo, 5);
             }
         };
 
@@ -433,7 +433,7 @@ static class Attacks {
             if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", tint);
             renderer.sharedMaterial = material;
         }
-        foreach (var lights in instance.GetComponentsInChildren<Light>(true)) lights.color = tint;
+        foreach (var light in instance.GetComponentsInChildren<Light>(true)) light.color = tint;
         return tintedGhosts[(source, tint)] = instance;
     }
 
