@@ -13,7 +13,7 @@ namespace AlriFen {
     /// <summary>
     /// The same string becomes the content pack's identifier when static content loads.
     /// </summary>
-    public string identifier { get => "Ixladex.AlriFen"; }
+    public string identifier { get => Main.PluginGUID; }
     public System.Collections.IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args) {
       contentPack.identifier = identifier;
       contentPack.entityStateTypes.Add(new [] { typeof(Flamethrower) });
