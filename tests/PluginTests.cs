@@ -23,13 +23,13 @@ using Buffs = RoR2.RoR2Content.Buffs;
 
 namespace Tests;
 
-// One test per job, through the plugin as the example's host loads it, then the rules the jobs rest on.
-public class JobTests {
-  static JobTests() => Host.Start(false);
+// The plugin as the example's host loads it: each thing it does, then the rules those rest on.
+public class PluginTests {
+  static PluginTests() => Host.Start(false);
   static CharacterBody Player => Host.player;
   static GameObject Fireball => (GameObject)UnityEngine.AddressableAssets.Addressables.assets["RoR2/Base/Lemurian/Fireball.prefab"];
 
-  public JobTests() {
+  public PluginTests() {
     Time.time += 60; // earlier buffs run out
     foreach (var projectile in Fired(null)) UnityEngine.Object.Destroy(projectile.gameObject);
   }
