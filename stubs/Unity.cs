@@ -63,7 +63,6 @@ namespace UnityEngine {
 
   public class GameObject : Object {
     internal List<Component> components = new();
-    public bool activeSelf = true;
     public GameObject(string name = "GameObject") { this.name = name; AddComponent<Transform>(); }
     public Transform transform => (Transform)components[0];
     public Component AddComponent(Type type) {
@@ -78,7 +77,7 @@ namespace UnityEngine {
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) is Object o && o;
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
       GetComponents<T>().Concat(transform.children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
-    public void SetActive(bool value) => activeSelf = value;
+    public void SetActive(bool value) { }
     public static GameObject CreatePrimitive(PrimitiveType type) {
       var g = new GameObject(type.ToString());
       g.AddComponent<Collider>();
